@@ -3,8 +3,8 @@ using System.IO;
 using System.Runtime.InteropServices;
 using System.Threading;
 using System.Windows.Forms;
-using BrilaLix.hyperDroid.Common;
-using BrilaLix.hyperDroid.Locale;
+using BrilaLix.Common;
+using BrilaLix.UnRegRegCom;
 
 namespace BrilaLix.hyperDroid
 {
@@ -24,7 +24,7 @@ namespace BrilaLix.hyperDroid
         [STAThread]
         public static void Main(string[] args)
         {
-            Locale.Strings.InitLocalization(null);
+            LocaleStrings.InitLocalization(null);
             InitLog();
             Utils.LogParentProcessDetails();
             Logger.Info("HD-UnRegRegCom started");
@@ -150,8 +150,8 @@ namespace BrilaLix.hyperDroid
 
                 if (Oem.Instance.IsMessageBoxToBeDisplayed)
                 {
-                    string title = Locale.Strings.RESTART_UTILITY_TITLE_TEXT;
-                    string message = Locale.Strings.RESTART_UTILITY_UNHANDLED_EXCEPTION_TEXT;
+                    string title = LocaleStrings.RESTART_UTILITY_TITLE_TEXT;
+                    string message = LocaleStrings.RESTART_UTILITY_UNHANDLED_EXCEPTION_TEXT;
                     MessageBox.Show(message, title);
                 }
                 Environment.Exit(1);

@@ -1,0 +1,8 @@
+namespace BrilaLix.Common
+{
+    public enum EngineState
+    {
+        Error,
+        REG_REMOVAL_FAILED
+    }
+}
