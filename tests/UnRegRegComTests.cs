@@ -32,12 +32,16 @@ public class UnRegRegComTests
         string dataHome = NewDir();
         ProcessStartInfo startInfo = new ProcessStartInfo("mono", Path.Combine(Bin, program + ".exe")) { UseShellExecute = false };
         startInfo.EnvironmentVariables["XDG_DATA_HOME"] = dataHome;
-        using (Process proc = Process.Start(startInfo))
+        Process proc = Process.Start(startInfo);
+        // Mono 6.8 may deadlock in Environment.Exit against a thread waking in a Monitor (mono/mono#10318): run again once
+        if (!proc.WaitForExit(30000))
         {
+            proc.Kill();
+            proc = Process.Start(startInfo);
             proc.WaitForExit();
-            return (proc.ExitCode, File.ReadAllText(Path.Combine(dataHome, "BrilaLix", "Logs", program + ".log")),
-                ReadFresh(RegistryManager.BaseKeyPath, "DeviceCaps"));
         }
+        return (proc.ExitCode, File.ReadAllText(Path.Combine(dataHome, "BrilaLix", "Logs", program + ".log")),
+            ReadFresh(RegistryManager.BaseKeyPath, "DeviceCaps"));
     }
 
     // Mono's registry keeps what it has read for the life of an AppDomain: read what a child wrote in a new one.
