@@ -116,6 +116,10 @@ public class UnRegRegComTests
     [Fact]
     public void SecondHolderIsToldOneRuns()
     {
+        // Two instances of one program each open its log for appending
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", NewDir());
+        Logger.InitUserLog();
+        Logger.InitUserLog();
         Mutex first = null, second = null;
         Assert.False(Utils.IsAlreadyRunning("UnRegRegComTests", ref first));
         Assert.True(Utils.IsAlreadyRunning("UnRegRegComTests", ref second));

@@ -12,7 +12,7 @@ namespace BrilaLix.Common
             string dir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "BrilaLix", "Logs");
             Directory.CreateDirectory(dir);
             string name = Path.GetFileNameWithoutExtension(AppDomain.CurrentDomain.FriendlyName) + ".log";
-            s_Writer = TextWriter.Synchronized(new StreamWriter(Path.Combine(dir, name), true) { AutoFlush = true });
+            s_Writer = TextWriter.Synchronized(new StreamWriter(new FileStream(Path.Combine(dir, name), FileMode.Append, FileAccess.Write, FileShare.ReadWrite)) { AutoFlush = true });
         }
 
         public static TextWriter GetWriter()
