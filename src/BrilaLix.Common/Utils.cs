@@ -27,8 +27,18 @@ namespace BrilaLix.Common
                 return;
             }
             int parentId = info[5].ToInt32();
-            Logger.Info("Process id: {0}, parent process id: {1}, name: {2}", info[4], parentId,
-                Process.GetProcessById(parentId).ProcessName);
+            string parentName = "(exited)";
+            try
+            {
+                parentName = Process.GetProcessById(parentId).ProcessName;
+            }
+            catch (ArgumentException)
+            {
+            }
+            catch (InvalidOperationException)
+            {
+            }
+            Logger.Info("Process id: {0}, parent process id: {1}, name: {2}", info[4], parentId, parentName);
         }
 
         public static bool IsAdministrator()

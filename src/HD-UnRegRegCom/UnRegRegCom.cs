@@ -95,6 +95,7 @@ namespace BrilaLix.hyperDroid
                 string msg = "Unable to get required API from DLL.";
 
                 Logger.Info(msg);
+                FreeLibrary(intptrModule);
                 return msg;
             }
 

@@ -94,6 +94,7 @@ namespace BrilaLix.UnRegRegCom
             {
                 string error = "Unable to get required API from DLL.";
                 Logger.Info(error);
+                FreeLibrary(hModule);
                 return error;
             }
 
