@@ -69,8 +69,6 @@ namespace BrilaLix.hyperDroid
 
         private static string Regsvr(bool register)
         {
-            bool bRegister = register;
-
             string path = Path.Combine(RegistryManager.Instance.InstallDir, "CalratraC.dll");
             IntPtr intptrModule = LoadLibraryW(path);
             if (intptrModule == IntPtr.Zero)
@@ -81,7 +79,7 @@ namespace BrilaLix.hyperDroid
             }
 
             IntPtr intptAPI = IntPtr.Zero ;
-            if (bRegister)
+            if (register)
             {
                 intptAPI = GetProcAddress(intptrModule, "DllRegisterServer");
             }
@@ -110,7 +108,7 @@ namespace BrilaLix.hyperDroid
             string sz = "";
             if (uResult == 0)
             {
-                if (bRegister)
+                if (register)
                 {
                     sz = "Registration Successful.";
                 }

@@ -64,7 +64,6 @@ namespace BrilaLix.UnRegRegCom
         }
         private static string RegClient(bool register)
         {
-            bool Register = register;
             string sDLLPath = string.Empty;
             if (Environment.OSVersion.Version.Major <= 5)
             {
@@ -82,7 +81,7 @@ namespace BrilaLix.UnRegRegCom
                 return error;
             }
             IntPtr api = IntPtr.Zero;
-            if (Register)
+            if (register)
             {
                 api = GetProcAddress(hModule, "DllRegisterServer");
             }
@@ -103,7 +102,7 @@ namespace BrilaLix.UnRegRegCom
             string retStr = "";
             if (ret == 0)
             {
-                if (Register)
+                if (register)
                 {
                     retStr = "Registration Successful.";
                 }
