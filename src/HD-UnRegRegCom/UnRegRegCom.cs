@@ -78,17 +78,17 @@ namespace BrilaLix.hyperDroid
                 return msg;
             }
 
-            IntPtr intptAPI = IntPtr.Zero ;
+            IntPtr intptrAPI = IntPtr.Zero ;
             if (register)
             {
-                intptAPI = GetProcAddress(intptrModule, "DllRegisterServer");
+                intptrAPI = GetProcAddress(intptrModule, "DllRegisterServer");
             }
             else
             {
-                intptAPI = GetProcAddress(intptrModule, "DllUnregisterServer");
+                intptrAPI = GetProcAddress(intptrModule, "DllUnregisterServer");
             }
 
-            if (intptAPI == IntPtr.Zero)
+            if (intptrAPI == IntPtr.Zero)
             {
                 string msg = "Unable to get required API from DLL.";
 
@@ -99,7 +99,7 @@ namespace BrilaLix.hyperDroid
 
             //delegate calling the function
 
-            DllRegUnRegAPI dllRegUnReg = (DllRegUnRegAPI)Marshal.GetDelegateForFunctionPointer(intptAPI ,typeof(DllRegUnRegAPI));
+            DllRegUnRegAPI dllRegUnReg = (DllRegUnRegAPI)Marshal.GetDelegateForFunctionPointer(intptrAPI ,typeof(DllRegUnRegAPI));
 
             //call it
 
